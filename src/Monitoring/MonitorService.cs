@@ -206,9 +206,9 @@ public sealed class MonitorService : IDisposable
         // readers. _status must be set before CurrentStatus is called.
         _status = new MonitorStatus(
             CpuName: cpuName,
-            Administrator: admin,
-            PawnIoInstalled: pawnIo,
-            SensorsUsable: _sensorsUsable,
+            IsAdmin: admin,
+            DriverInstalled: pawnIo,
+            SensorsAvailable: _sensorsUsable,
             SmuAvailable: false,
             IntelMsrAvailable: false,
             OsCountersAvailable: _os?.Available ?? false,

@@ -1,11 +1,5 @@
 namespace ThrottleScope.Monitoring;
 
-/// <summary>A temperature/generic numeric sensor reading.</summary>
-public sealed record SensorReading(string Name, double Value);
-
-/// <summary>Per-core measurements.</summary>
-public sealed record CoreReading(string Name, double? Clock, double? EffectiveClock, double? ThermalHeadroom);
-
 /// <summary>
 /// One point-in-time, normalized view of processor power/thermal state, independent of vendor.
 /// Fields are nullable because sensor availability varies.

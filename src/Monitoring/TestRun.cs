@@ -1,6 +1,3 @@
-using ThrottleScope.Clocking;
-using ThrottleScope.Scoring;
-
 namespace ThrottleScope.Monitoring;
 
 /// <summary>
@@ -22,6 +19,9 @@ public sealed record TestRun(
     /// <summary>Still open - no end time yet.</summary>
     public bool IsOpen => End is null;
 }
+
+/// <summary>How a run ended. Recordings and test-runs.csv store it by name.</summary>
+public enum RunResult { Passed, Failed, Crashed, Unfinished }
 
 /// <summary>Aggregate of everything observed while a run was open.</summary>
 /// <param name="ErrorCores">Logical cores any error was attributed to - silicon quality is per core.</param>
@@ -99,7 +99,7 @@ public sealed class TestRunTracker
 
         // Time is added by the nominal interval, not the real gap. Ten throttled samples at 500 ms
         // count as 5 s.
-        if (s.Throttle.Reasons != ThrottleReasons.None) _throttled += interval;
+        if (s.Throttle.Reasons != ThrottleReason.None) _throttled += interval;
         if (_stretch.Observe(c).Count != 0)           _stretched += interval;
     }
 
