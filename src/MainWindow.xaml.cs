@@ -840,6 +840,62 @@ public partial class MainWindow : Window
         TempPlot.Plot.Axes.SetLimitsY(ymin, ymax);
     }
 
+    /// <summary>
+    /// Redraws the three graphs at x: the main graph's range (the live window, or the viewer's own
+    /// range), the throttle lanes with the estimated loss, the stability lanes, and the viewer's
+    /// cursor in each graph.
+    /// </summary>
+    private void RefreshPlots(double x, double thermalLimit)
+    {
+        var window = IsViewer ? 0 : TimeSpan.FromMinutes(Windows[Math.Max(0, WindowBox.SelectedIndex)]).TotalDays;
+        UpdateMainGraphAxes(x, window, thermalLimit, live: !IsViewer);
+        var limits = TempPlot.Plot.Axes.GetLimits();
+        double left = limits.Left, right = limits.Right;
+
+        // The lanes are drawn anew each time; a lane's blocks sit around y = its index.
+        void Block(ScottPlot.Plot plot, double start, double end, int lane, ScottPlot.Color color)
+        {
+            var block = plot.Add.Rectangle(start, end, lane - 0.3, lane + 0.3);
+            block.FillColor = color;
+            block.LineWidth = 0;
+        }
+
+        var throttle = ThrottlePlot.Plot;
+        throttle.Clear();
+        for (var i = 0; i < ThrottleReasons.All.Length; i++)
+            foreach (var (start, end) in _lanes[ThrottleReasons.All[i]])
+                Block(throttle, start, end, i, LaneColors[ThrottleReasons.All[i]]);
+        var loss = throttle.Add.Scatter(_lossXs, _lossYs, LossColor);
+        loss.MarkerSize = 0;
+        loss.LineWidth = 1.5f;
+        loss.Axes.YAxis = throttle.Axes.Right;
+        // The loss axis reaches the next 10% above the highest loss, and at least 10%.
+        throttle.Axes.SetLimitsY(0, Math.Max(10, Math.Ceiling(_lossYs.DefaultIfEmpty(0).Max() / 10) * 10), throttle.Axes.Right);
+        throttle.Axes.SetLimitsX(left, right);
+
+        var stability = StabilityPlot.Plot;
+        stability.Clear();
+        foreach (var (start, end) in _stretchLane) Block(stability, start, end, StretchLane, StretchColor);
+        foreach (var error in _errors)
+            stability.Add.Marker(error.Time.ToOADate(), ErrorLane, ScottPlot.MarkerShape.FilledDiamond, 9, ErrorColor);
+        // A run still going reaches up to x.
+        foreach (var run in _runRows.Select(r => r.Run))
+            Block(stability, run.Start.ToOADate(), run.End?.ToOADate() ?? x, RunLane, RunColor(run.Result));
+        stability.Axes.SetLimitsX(left, right);
+
+        foreach (var control in new[] { TempPlot, ThrottlePlot, StabilityPlot }) ApplyTimeAxis(control, left, right);
+        // Only the viewer has a cursor.
+        if (_tempCursor is not null)
+        {
+            _tempCursor.X = x;
+            throttle.Add.VerticalLine(x, 1, CursorColor);
+            stability.Add.VerticalLine(x, 1, CursorColor);
+        }
+        TempPlot.Refresh();
+        ThrottlePlot.Refresh();
+        StabilityPlot.Refresh();
+    }
+
     private static void StyleDark(ScottPlot.Plot plot)
     {
         var bottom = plot.Axes.DateTimeTicksBottom();
@@ -1169,6 +1225,19 @@ public partial class MainWindow : Window
         if (_lastSample is { } last) RefreshPlots(last.Time.ToOADate(), last.ThermalLimitC);
     }
 
+    /// <summary>
+    /// Adds an error of this session, or of the recording, to the table and the active run, and
+    /// updates the pill and the tab headers.
+    /// </summary>
+    private void AddError(WheaError e)
+    {
+        _errors.Add(e);
+        _errorRows.Add(new ErrorRow(e, RunAt(e.Time) is { } run ? "Test run: " + run.Label : "No test run"));
+        _activeRun?.AddError(e);
+        UpdateErrorPill();
+        UpdateTabHeaders();
+    }
+
     private ThrottleScope.Monitoring.TestRun? RunAt(DateTime time)
     {
         // An active run has no end yet, so it covers every time since its start. An ended run must
@@ -1361,7 +1430,7 @@ public partial class MainWindow : Window
     private async void CheckForCrashAsync(DateTime sessionStart)
     {
         // The check runs off the UI thread; the code after the await continues on the UI thread.
-        var (crash, recording) = await Task.Run(() => CrashCheck.CheckPreviousSession(sessionStart));
+        var (crash, recording) = await Task.Run(() => CrashCheck.CheckPreviousSession(sessionStart, _monitor?.RecordingPath ?? ""));
         if (crash is null || recording is null) return;
 
         // Once per crash: the recording's name is unique to it, so relaunching
@@ -1520,6 +1589,31 @@ public partial class MainWindow : Window
     #endregion
 
     #region Session viewer mode
+
+    /// <summary>
+    /// Fills the viewer from a recording: every sample ingested as it was live, then the runs and
+    /// errors, the whole recording in view and the cursor on its first sample.
+    /// </summary>
+    private void LoadRecording(Recording recording)
+    {
+        var name = Path.GetFileName(recording.Path);
+        Title = "ThrottleScope — " + name;
+        ViewerFileText.Text = name + (recording.Truncated ? " (cut off)" : "");
+        if (recording.Statuses.Count > 0) OnStatus(recording.Statuses[^1]);
+
+        var interval = TypicalInterval(recording.Samples);
+        foreach (var s in recording.Samples) Ingest(s, interval);
+        _sampleXs = recording.Samples.Select(s => s.Time.ToOADate()).ToArray();
+        // The runs come first so that each error can say which run it fell in.
+        LoadRuns(recording, interval);
+        foreach (var e in recording.Errors) AddError(e);
+        UpdateErrorPill();
+        _tracker.Finish();
+
+        _tempCursor = TempPlot.Plot.Add.VerticalLine(_sampleXs.FirstOrDefault(), 1, CursorColor);
+        FitAll();
+        SetCursor(0);
+    }
 
     /// <summary>
     /// Switches the window to review a saved recording: no live polling, and a
