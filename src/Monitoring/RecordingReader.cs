@@ -73,8 +73,8 @@ public static class RecordingReader
                     break;                     // unknown kind — skip, forward compatibility
             }
         }
-        // Only a header that names another format is rejected here.
-        if (header is { Format: not RecordingFormat.FormatName })
+        // A file without a header, or with one that names another format, is rejected here.
+        if (header is not { Format: RecordingFormat.FormatName })
             throw new InvalidDataException("Not a ThrottleScope recording.");
         return new Recording(path, header!, statuses, samples, truncated, errors, runs, cleanEnd);
     }

@@ -88,6 +88,9 @@ public class RecordingTests
         var path = TempFile("other.tsrec");
         using (new RecordingWriter(path, Header() with { Format = "something else" })) { }
         Assert.Throws<InvalidDataException>(() => RecordingReader.Load(path));
+
+        File.WriteAllText(path, "no header at all");
+        Assert.Throws<InvalidDataException>(() => RecordingReader.Load(path));
     }
 
     [Fact]
