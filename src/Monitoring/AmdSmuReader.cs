@@ -94,10 +94,10 @@ public sealed class AmdSmuReader : IDisposable
                 f[2 * i + 1] = BitConverter.Int32BitsToSingle((int)(raw[i] >> 32));
             }
             if (f.Length < 10) return null;                    // need PPT through EDC
-            // Value and limit pairs sit at PPT 0/1, TDC 2/3, THM 4/5 and EDC 8/9.
+            // Limit and value pairs sit at PPT 0/1, TDC 2/3, THM 4/5 and EDC 8/9.
             var limits = new SmuLimits(
-                PptLimit: f[1], Ppt: f[0], TdcLimit: f[3], Tdc: f[2],
-                EdcLimit: f[9], Edc: f[8], ThmLimit: f[5], Thm: f[4]);
+                PptLimit: f[0], Ppt: f[1], TdcLimit: f[2], Tdc: f[3],
+                EdcLimit: f[8], Edc: f[9], ThmLimit: f[4], Thm: f[5]);
             // A misread table yields out-of-range or NaN values, which discard the whole reading.
             if (!Plausible(limits)) return null;
             // Per-core temperatures are only published for table versions with a known layout.
