@@ -18,7 +18,7 @@ public sealed class ClockStretchDetector
     /// </summary>
     private readonly Dictionary<int, int> _streak = new();
 
-    /// <summary>New alarms of this sample, per core.</summary>
+    /// <summary>The cores confirmed stretched in this sample, on every sample of a streak from the third on.</summary>
     public IReadOnlyList<int> Observe(CpuSnapshot cpu)
     {
         var newAlarms = new List<int>();
