@@ -62,15 +62,17 @@ public sealed class MonitorService : IDisposable
         // Boot time is now minus uptime. For example, 3,600,000 ms of uptime puts boot one hour
         // ago, so only errors since boot are read.
         var bootTime = DateTime.Now - TimeSpan.FromMilliseconds(Environment.TickCount64);
-        // Errors logged before this service was created are kept as history. Later ones arrive
-        // through the watcher.
-        EarlierErrors = SystemEventLog.ReadWhea(bootTime, CoreForApic).Where(e => e.Time < SessionStart).ToList();
+        // Errors logged before this service was created are kept as history. Those logged since,
+        // while the sensors started, are raised once the watcher runs; later ones arrive through it.
+        var logged = SystemEventLog.ReadWhea(bootTime, CoreForApic);
+        EarlierErrors = logged.Where(e => e.Time < SessionStart).ToList();
 
         _whea = new SystemEventLog.WheaWatcher(CoreForApic);
         _whea.ErrorLogged += RaiseError;
         // This stays false if the watcher could not start, so callers can tell errors are not
         // being watched.
         WatchingErrors = _whea.Start();
+        foreach (var e in logged.Where(e => e.Time >= SessionStart)) RaiseError(e);
     }
 
     public void RecordRun(TestRun run) => _recorder?.Write(run);
