@@ -1635,7 +1635,7 @@ public partial class MainWindow : Window
         ViewerBar.Visibility = Visibility.Visible;
         Banner.Visibility = Visibility.Collapsed;
         // The chained assignment collapses both controls.
-        LiveOnlyTools3.Visibility = SettingsButton.Visibility = Visibility.Collapsed;
+        LiveOnlyTools.Visibility = SettingsButton.Visibility = Visibility.Collapsed;
         ResetMinMaxButton.Visibility = Visibility.Collapsed;
         WindowLabel.Text = "Zoom";
         // Replacing the list and selecting index 0 raise SelectionChanged. The flag keeps that
