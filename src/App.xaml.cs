@@ -19,8 +19,8 @@ public partial class App : System.Windows.Application {
     if (recording != null) {
       base.OnStartup(e);
       try {
-        var run = Monitoring.RecordingReader.Load(recording);
-        var win = new MainWindow(run);
+        var loaded = Monitoring.RecordingReader.Load(recording);
+        var win = new MainWindow(loaded);
         win.Closed += (_, _) => Shutdown();
         win.Show();
       } catch (Exception ex) {

@@ -372,8 +372,8 @@ public partial class MainWindow : Window
         TempValue.Text = cpu.PackageTemp is { } temp ? $"{temp:0.0} °C" : "–";
         // Finds the first sensor row whose current reading equals the package temperature. With no
         // package reading, nothing matches and the line is blank.
-        var temps = _tempRows.FirstOrDefault(r => cpu.PackageTemp is not null && r.Now == cpu.PackageTemp);
-        TempMinMax.Text = temps is not null ? $"{temps.Min:0.0} – {temps.MaxText}" : "";
+        var packageRow = _tempRows.FirstOrDefault(r => cpu.PackageTemp is not null && r.Now == cpu.PackageTemp);
+        TempMinMax.Text = packageRow is not null ? $"{packageRow.Min:0.0} – {packageRow.MaxText}" : "";
         LimitValue.Text = $"{s.ThermalLimitC:0} °C";
         // Source priority: manual override, then SMU, then the Intel TjMax, then the default.
         LimitSource.Text = _settings.ThermalLimitOverrideC is not null ? "manual override"
@@ -1462,16 +1462,16 @@ public partial class MainWindow : Window
 
         // The run is replayed with the recording's typical interval up to the last sample before
         // the crash, then logged as Crashed.
-        if (crash.RunInProgress is { } t0)
+        if (crash.RunInProgress is { } interrupted)
         {
             // Log the interrupted run as crashed.
-            var summary = TestRunTracker.Replay(
-                t0, recording.Samples, recording.Errors,
+            var crashedRun = TestRunTracker.Replay(
+                interrupted, recording.Samples, recording.Errors,
                 TypicalInterval(recording.Samples), crash.LastSample, RunResult.Crashed);
-            TestRunLog.Append(summary);
-            _runRows.Insert(0, new RunRow(summary));
+            TestRunLog.Append(crashedRun);
+            _runRows.Insert(0, new RunRow(crashedRun));
             UpdateTabHeaders();
-            headline += $"\nTest run \"{t0.Label}\" was running; it is logged as Crashed after {RunRow.FormatSpan(summary.Summary!.Duration)}.";
+            headline += $"\nTest run \"{interrupted.Label}\" was running; it is logged as Crashed after {RunRow.FormatSpan(crashedRun.Summary!.Duration)}.";
         }
 
         CrashText.Text = headline;
