@@ -56,7 +56,7 @@ public static class CrashCheck
             if (!Directory.Exists(RecordingFormat.Folder)) return (null, null);
             // The current file is excluded and only files created before this session count; the
             // newest of those is the previous session.
-            var previousFile = new DirectoryInfo(RecordingFormat.Folder).GetFiles("session-*.tsrec")
+            var previousFile = new DirectoryInfo(RecordingFormat.Folder).GetFiles("session-*" + RecordingFormat.Extension)
                 .Where(f => !string.Equals(f.FullName, currentPath, StringComparison.OrdinalIgnoreCase))
                 .Where(f => f.CreationTime < sessionStart)
                 .OrderByDescending(f => f.CreationTime)

@@ -116,9 +116,9 @@ public sealed class MonitorService : IDisposable
             if (_settings.RecordingRetentionDays > 0) RecordingFormat.DeleteOlderThan(_settings.RecordingRetentionDays);
             // Include seconds so a quick stop/start within the same minute can't clash.
             var now = DateTime.Now;
-            var name = $"{(_demo is null ? "session" : "demo")}-{now:yyyyMMdd-HHmmss}.tsrec";
+            var name = $"{(_demo is null ? "session" : "demo")}-{now:yyyyMMdd-HHmmss}{RecordingFormat.Extension}";
             _recorder = new RecordingWriter(Path.Combine(RecordingFormat.Folder, name),
-                new RecordingHeader("ThrottleScope recording", 2, now, status.CpuName, _demo is not null));
+                new RecordingHeader(RecordingFormat.FormatName, RecordingFormat.Version, now, status.CpuName, _demo is not null));
         }
         catch
         {
@@ -171,12 +171,12 @@ public sealed class MonitorService : IDisposable
         {
             // Demo mode still uses real OS counters when they are available.
             try { _os = new WindowsCounters(); } catch { _os = null; }
-            var specs = CpuSpecs.Unknown("Demo CPU (simulated data)") with
+            var specs = CpuSpecs.Unknown(DemoSource.CpuName) with
             {
                 Vendor = "AMD", Codename = "Simulated", Process = "–", Cores = 8, Threads = 16,
                 TdpW = 105, TdpSource = "simulated", Firmware = "Demo mode"
             };
-            return new MonitorStatus("Demo CPU (simulated data)", true, true, true, true, false, _os?.Available ?? false, null, specs);
+            return new MonitorStatus(DemoSource.CpuName, true, true, true, true, false, _os?.Available ?? false, null, specs);
         }
 
         var admin = IsAdministrator();
