@@ -102,7 +102,7 @@ public partial class MainWindow : Window
     private double[] _sampleXs = Array.Empty<double>();
 
     #endregion
-    private readonly ThrottleScope.Monitoring.AppSettings _settings = ThrottleScope.Monitoring.AppSettings.Load();
+    private readonly AppSettings _settings = AppSettings.Load();
     /// <summary>
     /// These y positions must match the order of StabilityLanes.
     /// </summary>
@@ -811,8 +811,8 @@ public partial class MainWindow : Window
             .Where(key => key is not null && _history.ContainsKey(key))
             .Select(key => _history[key!])
             .SelectMany(series => series.Xs.Select((px, i) => (X: px, Y: series.Ys[i])))
-            .Where(p => p.Item1 >= left && p.Item1 <= right)
-            .Select(p => p.Item2)
+            .Where(p => p.X >= left && p.X <= right)
+            .Select(p => p.Y)
             .ToList();
         var lo = ys.Count > 0 ? ys.Min() : (double?)null;
         var hi = ys.Count > 0 ? ys.Max() : (double?)null;
@@ -1023,12 +1023,12 @@ public partial class MainWindow : Window
 
     private void OpenLog_Click(object sender, RoutedEventArgs e)
     {
-        Directory.CreateDirectory(ThrottleScope.Monitoring.AppSettings.DataFolder);
+        Directory.CreateDirectory(AppSettings.DataFolder);
         // Selects the log in Explorer when it exists, otherwise opens the folder. Paths are quoted
         // for spaces.
         var args = File.Exists(ThrottleEventTracker.LogPath)
             ? "/select,\"" + ThrottleEventTracker.LogPath + "\""
-            : "\"" + ThrottleScope.Monitoring.AppSettings.DataFolder + "\"";
+            : "\"" + AppSettings.DataFolder + "\"";
         Process.Start(new ProcessStartInfo("explorer.exe", args) { UseShellExecute = true });
     }
 
@@ -1238,7 +1238,7 @@ public partial class MainWindow : Window
         UpdateTabHeaders();
     }
 
-    private ThrottleScope.Monitoring.TestRun? RunAt(DateTime time)
+    private TestRun? RunAt(DateTime time)
     {
         // An active run has no end yet, so it covers every time since its start. An ended run must
         // contain the time; runs without an end do not match here.
@@ -1583,7 +1583,7 @@ public partial class MainWindow : Window
         /// <summary>
         /// Positions are returned as OA dates, the same x coordinates the plots use.
         /// </summary>
-        public new IEnumerable<double> ConvertToCoordinateSpace(IEnumerable<DateTime> dates) => dates.Select(d => d.ToOADate());
+        public IEnumerable<double> ConvertToCoordinateSpace(IEnumerable<DateTime> dates) => dates.Select(d => d.ToOADate());
     }
 
     #endregion

@@ -10,7 +10,7 @@ namespace ThrottleScope;
 /// </summary>
 public sealed class RunRow : System.ComponentModel.INotifyPropertyChanged
 {
-    private ThrottleScope.Monitoring.RunSummary? _live;
+    private RunSummary? _live;
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
 
     public TestRun Run { get; private set; }

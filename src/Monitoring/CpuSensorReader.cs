@@ -190,7 +190,7 @@ public sealed partial class CpuSensorReader : IDisposable
 
         // Without a package temperature sensor, fall back to the hottest temperature reading.
         packageTemp ??= temps.Where(s => s.Value is not null)
-            .Select(s => (double?)s.Value!.Value).Max();
+            .Select(s => s.Value).Max();
 
         // The SortedDictionary keeps the cores ordered by index.
         var coreList = cores.Select(kv => new CoreReading(

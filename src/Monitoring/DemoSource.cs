@@ -24,7 +24,7 @@ public sealed class DemoSource
     private readonly Random _random = new(7);
     private double _temp = 45;
 
-    public ValueTuple<CpuSnapshot, SmuLimits> Next(DateTime now)
+    public (CpuSnapshot, SmuLimits) Next(DateTime now)
     {
         // ThmLimit also serves as the cycle length, so cycle runs 0–90 s: idle below 30, busy from
         // 30 to 90.

@@ -76,6 +76,6 @@ public static class RecordingReader
         // A file without a header, or with one that names another format, is rejected here.
         if (header is not { Format: RecordingFormat.FormatName })
             throw new InvalidDataException("Not a ThrottleScope recording.");
-        return new Recording(path, header!, statuses, samples, truncated, errors, runs, cleanEnd);
+        return new Recording(path, header, statuses, samples, truncated, errors, runs, cleanEnd);
     }
 }

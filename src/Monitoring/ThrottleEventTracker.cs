@@ -32,7 +32,7 @@ public sealed class ThrottleEvent : System.ComponentModel.INotifyPropertyChanged
     /// <summary>
     /// This is null when no sample carried a performance estimate, and LossText then shows "–".
     /// </summary>
-    public double? AvgLossPct => _lossCount == 0 ? (double?)null : _lossSum / _lossCount;
+    public double? AvgLossPct => _lossCount == 0 ? null : _lossSum / _lossCount;
     public double? PeakLossPct { get; private set; }
     /// <summary>The reference clock of the loss estimate.</summary>
     public double? ReferenceClock { get; private set; }
